@@ -12,9 +12,9 @@ namespace MimeNo
         /// <summary>The shell's user notification state (QUNS_*) at the last look; 0 where the shell can't say.</summary>
         public static int LastNotificationState;
 
-        // A window of ours over the desktop: per-pixel alpha, no taskbar button, never activated, above the rest.
-        // The snow adds WS_EX_TRANSPARENT so clicks go through it; Santa doesn't, so he can be dragged.
-        public const int LayeredExStyle = 0x80000 | 0x80 | 0x8000000 | 0x8;
+        // A window of ours over the desktop: per-pixel alpha, no taskbar button, never activated (TopMost keeps it
+        // above the rest). The snow adds WS_EX_TRANSPARENT so clicks go through it; Santa doesn't, so he can be dragged.
+        public const int LayeredExStyle = 0x80000 | 0x80 | 0x8000000;
         public const int ClickThrough = 0x20;
 
         /// <summary>True while a full-screen app, game or presentation runs (busy, D3D full screen, presentation mode).</summary>

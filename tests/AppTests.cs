@@ -29,7 +29,7 @@ namespace MimeNo.Tests
             Assert.True(Pump(() => File.Exists(LogPath), 5));
             Click(app, "Quit");
             string line = File.ReadAllLines(LogPath)[0];
-            Assert.Matches(@"fps=.* flakes=\d+ ledges=\d+ .*santa=\(\d+,\d+\) clear=.* draw=.* present=", line);
+            Assert.Matches(@"active=True fullscreen=False .*fps=.* s=1 flakes=\d+ ledges=1 .*santa=\(\d+,\d+\) clear=.* draw=.* present=", line);
         }
 
         [Fact]

@@ -113,9 +113,15 @@ namespace MimeNo.Tests
             Assert.Equal(Screen.Bottom, w.GroundY);
         }
 
-        private static void Mouse(Walker santa, string what, MouseButtons button, int x, int y)
+        // Santa taken by his feet, carried to (x, y) and let go.
+        private static void Drag(Walker santa, int x, int y)
         {
-            typeof(Walker).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(santa, new object[] {new MouseEventArgs(button, 1, x, y, 0)});
+            int gx = santa.Width / 2, gy = santa.Height - 1;
+            Action<string, int, int> mouse = (what, mx, my) => typeof(Walker).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(santa, new object[] {new MouseEventArgs(MouseButtons.Left, 1, mx, my, 0)});
+            mouse("OnMouseDown", gx, gy);
+            mouse("OnMouseMove", gx + x - (int)santa.FootX, gy + y - (int)santa.FootY);
+            mouse("OnMouseUp", gx, gy);
         }
 
         [Fact]
@@ -133,10 +139,7 @@ namespace MimeNo.Tests
                 Assert.NotEqual(x0, santa.FootX);
                 Assert.Equal(960, santa.FootY);
 
-                int gx = santa.Width / 2, gy = santa.Height - 1;
-                Mouse(santa, "OnMouseDown", MouseButtons.Left, gx, gy);
-                Mouse(santa, "OnMouseMove", MouseButtons.Left, gx + 400 - (int)santa.FootX, gy + 200 - (int)santa.FootY);
-                Mouse(santa, "OnMouseUp", MouseButtons.Left, gx, gy);
+                Drag(santa, 400, 200);
                 Assert.Equal(200, santa.FootY);
                 for (int i = 0; i < 20; i++) santa.Update(0.1f, true);
                 Assert.Equal(300, santa.FootY);
@@ -160,6 +163,11 @@ namespace MimeNo.Tests
                 Assert.True(alone.FootX < 800 - 40);                // he went right to the edge and back
                 Assert.True(santa.FootX > 800);
                 Assert.Equal(600, santa.FootY);
+
+                Drag(santa, 400, 100);                              // dropped over the other screen, he lands on its ground
+                for (int i = 0; i < 20; i++) santa.Update(0.1f, true);
+                Assert.Equal(600, santa.FootY);
+                Assert.True(santa.FootX < 800);
             }
         }
     }
