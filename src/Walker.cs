@@ -12,7 +12,6 @@ namespace MimeNo
         public float FootX, FootY;                            // where his feet are, in virtual-screen coordinates
         private readonly ContextMenuStrip menu;
         private readonly Func<float, float, World> worldAt;
-        private World world;                                  // the screen he is on
         private readonly float S;
         private readonly Bitmap[] right, left;                // two walking frames each way
         private readonly Bitmap frame;
@@ -29,7 +28,6 @@ namespace MimeNo
         {
             this.menu = menu;
             this.worldAt = worldAt;
-            world = start;
             S = start.S;
             right = new[] {Art.Santa(1.2f*S, 0, true), Art.Santa(1.2f*S, 1, true)};
             left = new[] {Art.Santa(1.2f*S, 0, false), Art.Santa(1.2f*S, 1, false)};
@@ -74,7 +72,9 @@ namespace MimeNo
 
         private void Step(float dt)
         {
-            World.Ledge on = LedgeBelow();
+            // The screen under him, asked afresh each step: the worlds are made anew when the display changes.
+            World world = worldAt(FootX, FootY - 1);
+            World.Ledge on = LedgeBelow(world);
             if (on == null)                                   // below everything (the taskbar came up, or he was dropped off the edge): back on the ground
             {
                 FootX = Math.Max(world.Bounds.Left, Math.Min(world.Bounds.Right - 1, FootX));
@@ -95,13 +95,12 @@ namespace MimeNo
                 if (FootX >= a && FootX < b && x >= a && x < b) {FootX = x; return;}
             // At the end of what can be seen of his ledge he turns round, unless it is the screen's edge and
             // another screen goes on from there.
-            World next = worldAt(x, FootY - 1);
-            if (!world.Bounds.Contains((int)x, (int)FootY - 1) && next != world && next.Bounds.Contains((int)x, (int)FootY - 1)) {world = next; FootX = x;}
+            if (!world.Bounds.Contains((int)x, (int)FootY - 1) && worldAt(x, FootY - 1).Bounds.Contains((int)x, (int)FootY - 1)) FootX = x;
             else dir = -dir;
         }
 
         // The nearest ledge at or under his feet, where it can be seen.
-        private World.Ledge LedgeBelow()
+        private World.Ledge LedgeBelow(World world)
         {
             World.Ledge best = null;
             foreach (World.Ledge l in world.Ledges)
@@ -168,12 +167,7 @@ namespace MimeNo
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
-            if (e.Button == MouseButtons.Left && dragging)
-            {
-                dragging = false;
-                world = worldAt(FootX, FootY - 1);
-                fall = 0;
-            }
+            if (e.Button == MouseButtons.Left && dragging) {dragging = false; fall = 0;}
             else if (e.Button == MouseButtons.Right) menu.Show(PointToScreen(e.Location));
         }
     }
