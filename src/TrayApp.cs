@@ -37,6 +37,9 @@ namespace MimeNo
                 icon = new Icon(s);
 
             menu = BuildMenu();
+            // OnDisplayChanged posts through the menu, and BeginInvoke needs a window handle, which the
+            // menu would otherwise get only when it is first opened.
+            var handle = menu.Handle;
             tray = new NotifyIcon {
                 Icon = new Icon(icon, SystemInformation.SmallIconSize),
                 Text = "BrideLix Christmas",

@@ -435,7 +435,7 @@ namespace MimeNo
                 // One bitmap is stamped once per visible stretch, each clipped to that stretch, so
                 // covered parts of the ledge stay bare.
                 foreach ((int a, int b) in l.Visible) {g.SetClip(new Rectangle(a, p.ImgRect.Y, b-a, p.ImgRect.Height)); g.DrawImageUnscaled(p.Img, p.ImgRect.X, p.ImgRect.Y);}
-                g.Clip = save;
+                g.Clip = save; save.Dispose();
             }
         }
 
