@@ -8,7 +8,7 @@ namespace MimeNo
 {
     // One per monitor. Holds the snowflakes, the snow piled on the taskbar and on windows, and the lights; the sleigh is
     // drawn on the primary display only, so it doesn't repeat across a multi-monitor setup.
-    internal sealed class World : System.IDisposable
+    internal sealed class World : IDisposable
     {
         public readonly Rectangle Bounds;                     // virtual-screen coordinates
         public readonly float S;                              // per-monitor size factor (see Native.ScaleAt)
@@ -62,7 +62,7 @@ namespace MimeNo
         private Bitmap garland;                               // the whole string of wire, at full brightness
         private Bitmap[][] bulbSprites;                       // [bulb, brightness step]
         private PointF[] wire;                                // where the wire is, in screen coordinates
-        private System.Collections.Generic.List<(PointF P, float Angle)> bulbs;
+        private List<(PointF P, float Angle)> bulbs;
         private double sleighStart = -1.0;
         private double nextSleigh;
         private bool sleighToRight;
@@ -77,7 +77,7 @@ namespace MimeNo
         private readonly SolidBrush brush = new SolidBrush(Color.White);
         private readonly SolidBrush shadow = new SolidBrush(Color.Black);
 
-        public World(System.Windows.Forms.Screen screen) : this(screen.Bounds, screen.Primary, Native.ScaleAt(new Point(screen.Bounds.X + screen.Bounds.Width / 2, screen.Bounds.Y + screen.Bounds.Height / 2))) {}
+        public World(Screen screen) : this(screen.Bounds, screen.Primary, Native.ScaleAt(new Point(screen.Bounds.X + screen.Bounds.Width / 2, screen.Bounds.Y + screen.Bounds.Height / 2))) {}
 
         public World(Rectangle bounds, bool primary, float scale)
         {
@@ -101,7 +101,7 @@ namespace MimeNo
         //
         // A window on top of another hides the part of that other window behind it (that stretch of it isn't a ledge
         // at all), and snow on a window that has moved slides off it.
-        public void UpdateLedges(List<WinInfo> windows, System.Collections.Generic.List<Rectangle> taskbars, bool windowPiles)
+        public void UpdateLedges(List<WinInfo> windows, List<Rectangle> taskbars, bool windowPiles)
         {
             var ledges = new List<Ledge>();
             // Every pile starts unseen; PileFor marks the ones still in use, and whatever is still
@@ -498,7 +498,7 @@ namespace MimeNo
                 wirePts.Add(new PointF(x, topY + sag*4*u*(1-u)));
             }
             wire = wirePts.ToArray();
-            bulbs = new System.Collections.Generic.List<(PointF P, float Angle)>();
+            bulbs = new List<(PointF P, float Angle)>();
             // Four bulbs per span, placed at the centres of the quarters (u = 0.125, 0.375, ...),
             // so none sits at a span's cusp.
             float step = spacing/4;
