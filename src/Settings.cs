@@ -63,15 +63,15 @@ namespace MimeNo
             }
             catch {}
 
-            Func<string, bool, bool> num = (k, d) =>
+            Func<string, bool, bool> flag = (k, d) =>
             {
                 string v; return kv.TryGetValue(k, out v) ? v == "1" : d;
             };
-            s.Snow = num("snow", true);
-            s.Piles = num("piles", true);
-            s.Lights = num("lights", true);
-            s.Sleigh = num("sleigh", true);
-            s.Walker = num("walker", true);
+            s.Snow = flag("snow", true);
+            s.Piles = flag("piles", true);
+            s.Lights = flag("lights", true);
+            s.Sleigh = flag("sleigh", true);
+            s.Walker = flag("walker", true);
             int amt; string a;
             if (kv.TryGetValue("amount", out a) && int.TryParse(a, out amt)) s.Amount = Math.Max(1, Math.Min(3, amt));
             kv.TryGetValue("device", out s.Device);

@@ -104,8 +104,8 @@ namespace MimeNo
             unlockItem = new ToolStripMenuItem("Unlock for ₹49...");
             unlockItem.Click += (s, e) => ShowUnlock();
 
-            var cg = new ToolStripMenuItem("Get BrideLix for Netflix (free)");
-            cg.Click += (s, e) => Unlock.Open(Unlock.BrideLixUrl);
+            var brideLix = new ToolStripMenuItem("Get BrideLix for Netflix (free)");
+            brideLix.Click += (s, e) => Unlock.Open(Unlock.BrideLixUrl);
             var quit = new ToolStripMenuItem("Quit");
             quit.Click += (s, e) => Quit();
 
@@ -113,7 +113,7 @@ namespace MimeNo
                 snowItem, amount,
                 pilesItem, lightsItem, sleighItem, santaNowItem, walkerItem,
                 new ToolStripSeparator(), autoItem,
-                new ToolStripSeparator(), timeItem, unlockItem, cg,
+                new ToolStripSeparator(), timeItem, unlockItem, brideLix,
                 new ToolStripSeparator(), quit
             });
             m.Opening += (s, e) => {
@@ -169,8 +169,8 @@ namespace MimeNo
 
             // Past the free allowance, the snow stops and the window goes away.
             bool locked = st.Locked;
-            bool dayActive = st.Snow || st.Lights || st.Walker || st.Sleigh;
-            bool active = !locked && !fullscreen && dayActive;
+            bool anythingOn = st.Snow || st.Lights || st.Walker || st.Sleigh;
+            bool active = !locked && !fullscreen && anythingOn;
 
             if (now >= nextLedges && active)
             {

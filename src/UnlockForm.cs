@@ -115,15 +115,15 @@ namespace MimeNo
                 Location = new Point(24, y), Size = new Size(422, 20)
             };
             y += 26;
-            var cg = new LinkLabel {
+            var brideLixLink = new LinkLabel {
                 Text = "Also free: BrideLix, ambient light for Netflix, Prime Video and YouTube",
                 Location = new Point(24, y), Size = new Size(422, 22),
                 LinkColor = Color.FromArgb(214, 90, 40),
                 Font = new Font("Segoe UI", 9)
             };
-            cg.LinkClicked += (s, e) => Unlock.Open(Unlock.BrideLixUrl);
+            brideLixLink.LinkClicked += (s, e) => Unlock.Open(Unlock.BrideLixUrl);
 
-            Controls.AddRange(new Control[] { logo, headline, price, pay, info, hasCode, codeBox, unlockButton, status, foot, cg });
+            Controls.AddRange(new Control[] { logo, headline, price, pay, info, hasCode, codeBox, unlockButton, status, foot, brideLixLink });
         }
 
         public void ShowStatus(string text) { status.Text = text; }
