@@ -89,7 +89,7 @@ namespace MimeNo
                         s.Device = k.GetValue("d") as string ?? "";
                     if (string.IsNullOrEmpty(s.Code))
                         s.Code = k.GetValue("k") as string ?? "";
-                    if (k.GetValue("d") == null) s.FirstRun |= true;
+                    if (k.GetValue("d") == null) s.FirstRun = true;
                 }
             }
             catch {}

@@ -413,7 +413,7 @@ namespace MimeNo
                 // Reverses NewFlake's formulas to find the sprite: R/S runs from 1 to 4 across the
                 // sizes, and A runs from 0.55 to 0.95 across the brightnesses. Both indices are
                 // clamped, since shed clumps have A of 0.9 and their own sizes.
-                int szIdx = Math.Max(0, Math.Min(FlakeSizes-1, (int)Math.Round((f.R/S - 1)*(FlakeSizes-1)/(3f)))), aIdx = Math.Max(0, Math.Min(FlakeAlphas-1, (int)Math.Round((f.A - 0.55f)/0.4f*(FlakeAlphas-1))));
+                int szIdx = Math.Max(0, Math.Min(FlakeSizes-1, (int)Math.Round((f.R/S - 1)*(FlakeSizes-1)/3f))), aIdx = Math.Max(0, Math.Min(FlakeAlphas-1, (int)Math.Round((f.A - 0.55f)/0.4f*(FlakeAlphas-1))));
                 float centre = flakeCentre[szIdx];
                 g.DrawImageUnscaled(flakeSprites[szIdx, aIdx], (int)(f.X + f.Dx - centre), (int)(f.Y - centre));
             }
