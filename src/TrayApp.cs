@@ -101,7 +101,7 @@ namespace MimeNo
             autoItem.Click += (s, e) => Settings.AutoStart = autoItem.Checked;
 
             timeItem = new ToolStripMenuItem { Enabled = false };
-            unlockItem = new ToolStripMenuItem("Unlock for ₹49...");
+            unlockItem = new ToolStripMenuItem("Unlock for " + Settings.Price + "...");
             unlockItem.Click += (s, e) => ShowUnlock();
 
             var brideLix = new ToolStripMenuItem("Get BrideLix for Netflix (free)");
